@@ -9,11 +9,11 @@ namespace AutoNumber
     public class AutoNumber : IPlugin
     {
         /// <summary>
-        /// These are set on each Execute and read later by UpdateEntity, so they hold only the
-        /// values of the current call.
+        /// These are set on each Execute and read later by UpdateEntity. The server shares one
+        /// instance between calls on several threads, so each thread keeps its own values.
         /// </summary>
-        string EntityName;
-        string EntityPrefix;
+        [ThreadStatic] static string EntityName;
+        [ThreadStatic] static string EntityPrefix;
         public void Execute(IServiceProvider serviceProvider)
         {
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
@@ -98,15 +98,20 @@ namespace AutoNumber
         }
         public void UpdateEntity(Entity Autonnumber, Entity purchaseorder, IOrganizationService service, string attributeToUpdate)
         {
+            // Writing the settings record first locks it in the server's transaction until this
+            // record is saved, so a create at the same time waits here and then reads the raised
+            // counter.
+            service.Update(new Entity(Autonnumber.LogicalName, Autonnumber.Id) { ["pm_entityname"] = Autonnumber["pm_entityname"] });
+            Autonnumber = service.Retrieve(Autonnumber.LogicalName, Autonnumber.Id, new ColumnSet(true));
+
             // GetAttributeValue<int> gives 0 when the attribute is absent, so a record without
             // these fields reads as 0.
             int beginNumber = Autonnumber.GetAttributeValue<int>("pm_beginnumber");
             int uniqueNumber = Autonnumber.GetAttributeValue<int>("pm_uniquenumber");
 
             // A manual record whose counter still equals its begin number hands out the begin
-            // number and then advances the counter. A cast of pm_isauto throws when the record
-            // lacks that attribute.
-            if (beginNumber == uniqueNumber && !(bool)Autonnumber["pm_isauto"])
+            // number and then advances the counter. A record without pm_isauto reads as manual.
+            if (beginNumber == uniqueNumber && !Autonnumber.GetAttributeValue<bool>("pm_isauto"))
             {
                 string StringValue = "";
                 StringValue = GetUniqueNumber(beginNumber);
@@ -128,7 +133,7 @@ namespace AutoNumber
                 string StringValue = "";
                 // When pm_isauto is true the stored counter is the last number handed out, so it
                 // is raised before use. Stored 5 gives 0006 and stores 6.
-                if ((bool)Autonnumber["pm_isauto"])
+                if (Autonnumber.GetAttributeValue<bool>("pm_isauto"))
                 {
                     unique = unique + 1;
                     StringValue = GetUniqueNumber(unique);
@@ -146,9 +151,9 @@ namespace AutoNumber
                 // The stored value is the last number used when pm_isauto is true, and the next
                 // number to use when it is false. Stored 5 with pm_isauto false gives 0005 and
                 // stores 6.
-                if ((bool)Autonnumber["pm_isauto"])
+                if (Autonnumber.GetAttributeValue<bool>("pm_isauto"))
                     Autonnumber.Attributes["pm_uniquenumber"] = unique;
-                else if ((bool)Autonnumber["pm_isauto"] == false)
+                else if (Autonnumber.GetAttributeValue<bool>("pm_isauto") == false)
                     Autonnumber.Attributes["pm_uniquenumber"] = unique + 1;
                 service.Update(Autonnumber);
             }

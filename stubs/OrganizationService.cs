@@ -35,6 +35,13 @@ namespace Stubs
                 .ToList());
         }
 
+        public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
+        {
+            Entity copy = new Entity(entityName, id);
+            Set(copy, records.Single(r => r.LogicalName == entityName && r.Id == id));
+            return copy;
+        }
+
         // As on the server, an attribute given as null is not kept.
         static void Set(Entity target, Entity source)
         {
@@ -47,7 +54,6 @@ namespace Stubs
             }
         }
 
-        public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet) { throw new NotImplementedException(); }
         public void Delete(string entityName, Guid id) { throw new NotImplementedException(); }
         public OrganizationResponse Execute(OrganizationRequest request) { throw new NotImplementedException(); }
         public void Associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities) { throw new NotImplementedException(); }

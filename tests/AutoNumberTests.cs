@@ -1,5 +1,7 @@
 using System;
+using System.Threading;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
 using Stubs;
 using Xunit;
 
@@ -8,7 +10,27 @@ namespace AutoNumber.Tests
     public class AutoNumberTests
     {
         readonly AutoNumber plugin = new AutoNumber();
-        readonly OrganizationService service = new OrganizationService();
+        readonly TwoAtOnce service = new TwoAtOnce();
+
+        // After the given number of queries, runs another create to its end on a second thread, as
+        // a create at the same time on the server.
+        class TwoAtOnce : OrganizationService, IOrganizationService
+        {
+            public int Queries;
+            public Action Other;
+
+            public new EntityCollection RetrieveMultiple(QueryBase query)
+            {
+                EntityCollection result = base.RetrieveMultiple(query);
+                if (--Queries == 0)
+                {
+                    Thread other = new Thread(() => Other());
+                    other.Start();
+                    other.Join();
+                }
+                return result;
+            }
+        }
 
         // Runs the plug-in as the server does on Create, pre-operation, and returns the Target.
         object Create(object target, int depth = 1)
@@ -29,7 +51,7 @@ namespace AutoNumber.Tests
             return Assert.Single(plugin.GetAllAutoNumbers(service, entityName));
         }
 
-        void AddSettings(bool isAuto, int beginNumber, int uniqueNumber, string prefix = null, string seperator = null)
+        void AddSettings(bool? isAuto, int beginNumber, int uniqueNumber, string prefix = null, string seperator = null)
         {
             Entity settings = new Entity("pm_autonumber");
             settings["pm_entityname"] = "pm_purchaseorder";
@@ -58,6 +80,17 @@ namespace AutoNumber.Tests
             Assert.Equal("PORD-0002", Order());
             Assert.Equal("PORD-0003", Order());
             Assert.Equal(3, Settings("pm_purchaseorder").GetAttributeValue<int>("pm_uniquenumber"));
+
+            // An account, and then another order, created while an order is being numbered.
+            service.Queries = 1;
+            service.Other = () => Create(new Entity("account"));
+            Assert.Equal("PORD-0004", Order());
+            service.Queries = 2;
+            string other = null;
+            service.Other = () => other = Order();
+            Assert.Equal("PORD-0006", Order());
+            Assert.Equal("PORD-0005", other);
+            Assert.Equal(6, Settings("pm_purchaseorder").GetAttributeValue<int>("pm_uniquenumber"));
         }
 
         [Fact]
@@ -68,10 +101,12 @@ namespace AutoNumber.Tests
             Assert.Equal(6, Settings("pm_purchaseorder").GetAttributeValue<int>("pm_uniquenumber"));
         }
 
-        [Fact]
-        public void ManualRecordStartsAtItsBeginNumber()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(null)]
+        public void ManualRecordStartsAtItsBeginNumber(bool? isAuto)
         {
-            AddSettings(false, 100, 100);
+            AddSettings(isAuto, 100, 100);
             Assert.Equal("PORD-0100", Order());
             Assert.Equal(101, Settings("pm_purchaseorder").GetAttributeValue<int>("pm_uniquenumber"));
             Assert.Equal("PORD-0101", Order());
