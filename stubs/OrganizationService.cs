@@ -31,14 +31,20 @@ namespace Stubs
             return new EntityCollection(records
                 .Where(r => r.LogicalName == expression.EntityName && expression.Criteria.Conditions.All(c =>
                     c.Operator == ConditionOperator.Equal && r.Contains(c.AttributeName) && Equals(r[c.AttributeName], c.Values[0])))
-                .Select(r => { Entity copy = new Entity(r.LogicalName, r.Id); Set(copy, r); return copy; })
+                .Select(Copy)
                 .ToList());
         }
 
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
         {
-            Entity copy = new Entity(entityName, id);
-            Set(copy, records.Single(r => r.LogicalName == entityName && r.Id == id));
+            return Copy(records.Single(r => r.LogicalName == entityName && r.Id == id));
+        }
+
+        // The caller gets a copy, so its changes reach the store only through Update.
+        static Entity Copy(Entity record)
+        {
+            Entity copy = new Entity(record.LogicalName, record.Id);
+            Set(copy, record);
             return copy;
         }
 
