@@ -30,7 +30,7 @@ namespace AutoNumber
                 {
                     Entity entity = context.InputParameters["Target"] as Entity;
                     EntityName = entity.LogicalName;
-                    EntityPrefix = GetPrifix(EntityName, service);
+                    EntityPrefix = GetPrefix(EntityName, service);
 
                     string attributeToUpdate = string.Empty;
 
@@ -94,78 +94,78 @@ namespace AutoNumber
                 }
             }
         }
-        public void UpdateEntity(Entity Autonnumber, Entity purchaseorder, IOrganizationService service, string attributeToUpdate)
+        public void UpdateEntity(Entity autoNumber, Entity purchaseorder, IOrganizationService service, string attributeToUpdate)
         {
             // Writing the settings record first locks it in the server's transaction until this
             // record is saved, so a create at the same time waits here and then reads the raised
             // counter.
-            service.Update(new Entity(Autonnumber.LogicalName, Autonnumber.Id) { ["pm_entityname"] = Autonnumber["pm_entityname"] });
-            Autonnumber = service.Retrieve(Autonnumber.LogicalName, Autonnumber.Id, new ColumnSet(true));
+            service.Update(new Entity(autoNumber.LogicalName, autoNumber.Id) { ["pm_entityname"] = autoNumber["pm_entityname"] });
+            autoNumber = service.Retrieve(autoNumber.LogicalName, autoNumber.Id, new ColumnSet(true));
 
             // GetAttributeValue<int> gives 0 when the attribute is absent, so a record without
             // these fields reads as 0.
-            int beginNumber = Autonnumber.GetAttributeValue<int>("pm_beginnumber");
-            int uniqueNumber = Autonnumber.GetAttributeValue<int>("pm_uniquenumber");
+            int beginNumber = autoNumber.GetAttributeValue<int>("pm_beginnumber");
+            int uniqueNumber = autoNumber.GetAttributeValue<int>("pm_uniquenumber");
 
             // A manual record whose counter still equals its begin number hands out the begin
             // number and then advances the counter. A record without pm_isauto reads as manual.
-            if (beginNumber == uniqueNumber && !Autonnumber.GetAttributeValue<bool>("pm_isauto"))
+            if (beginNumber == uniqueNumber && !autoNumber.GetAttributeValue<bool>("pm_isauto"))
             {
-                string StringValue = "";
-                StringValue = GetUniqueNumber(beginNumber);
+                string number = "";
+                number = GetUniqueNumber(beginNumber);
                 int index = uniqueNumber + 1;
-                Autonnumber.Attributes["pm_uniquenumber"] = index;
-                service.Update(Autonnumber);
+                autoNumber.Attributes["pm_uniquenumber"] = index;
+                service.Update(autoNumber);
                 if (attributeToUpdate != string.Empty)
                 {
                     if (EntityPrefix != null)
-                        purchaseorder.Attributes[attributeToUpdate] = EntityPrefix + (Autonnumber.Contains("pm_seperator") ? Autonnumber.GetAttributeValue<string>("pm_seperator") : "-") + StringValue;
+                        purchaseorder.Attributes[attributeToUpdate] = EntityPrefix + (autoNumber.Contains("pm_seperator") ? autoNumber.GetAttributeValue<string>("pm_seperator") : "-") + number;
                     else
-                        purchaseorder.Attributes[attributeToUpdate] = "PORD" + (Autonnumber.Contains("pm_seperator") ? Autonnumber.GetAttributeValue<string>("pm_seperator") : "-") + StringValue;
+                        purchaseorder.Attributes[attributeToUpdate] = "PORD" + (autoNumber.Contains("pm_seperator") ? autoNumber.GetAttributeValue<string>("pm_seperator") : "-") + number;
                 }
             }
             else
             {
 
-                int unique = Autonnumber.GetAttributeValue<int>("pm_uniquenumber");
-                string StringValue = "";
+                int unique = autoNumber.GetAttributeValue<int>("pm_uniquenumber");
+                string number = "";
                 // When pm_isauto is true the stored counter is the last number handed out, so it
                 // is raised before use. Stored 5 gives 0006 and stores 6.
-                if (Autonnumber.GetAttributeValue<bool>("pm_isauto"))
+                if (autoNumber.GetAttributeValue<bool>("pm_isauto"))
                 {
                     unique = unique + 1;
-                    StringValue = GetUniqueNumber(unique);
+                    number = GetUniqueNumber(unique);
                 }
                 else
-                    StringValue = GetUniqueNumber(unique);
+                    number = GetUniqueNumber(unique);
 
                 if (attributeToUpdate != string.Empty)
                 {
                     if (EntityPrefix != null)
-                        purchaseorder.Attributes[attributeToUpdate] = EntityPrefix + (Autonnumber.Contains("pm_seperator") ? Autonnumber.GetAttributeValue<string>("pm_seperator") : "-") + StringValue;
+                        purchaseorder.Attributes[attributeToUpdate] = EntityPrefix + (autoNumber.Contains("pm_seperator") ? autoNumber.GetAttributeValue<string>("pm_seperator") : "-") + number;
                     else
-                        purchaseorder.Attributes[attributeToUpdate] = "PORD" + (Autonnumber.Contains("pm_seperator") ? Autonnumber.GetAttributeValue<string>("pm_seperator") : "-") + StringValue;
+                        purchaseorder.Attributes[attributeToUpdate] = "PORD" + (autoNumber.Contains("pm_seperator") ? autoNumber.GetAttributeValue<string>("pm_seperator") : "-") + number;
                 }
                 // The stored value is the last number used when pm_isauto is true, and the next
                 // number to use when it is false. Stored 5 with pm_isauto false gives 0005 and
                 // stores 6.
-                if (Autonnumber.GetAttributeValue<bool>("pm_isauto"))
-                    Autonnumber.Attributes["pm_uniquenumber"] = unique;
-                else if (Autonnumber.GetAttributeValue<bool>("pm_isauto") == false)
-                    Autonnumber.Attributes["pm_uniquenumber"] = unique + 1;
-                service.Update(Autonnumber);
+                if (autoNumber.GetAttributeValue<bool>("pm_isauto"))
+                    autoNumber.Attributes["pm_uniquenumber"] = unique;
+                else if (autoNumber.GetAttributeValue<bool>("pm_isauto") == false)
+                    autoNumber.Attributes["pm_uniquenumber"] = unique + 1;
+                service.Update(autoNumber);
             }
         }
-        public string GetPrifix(string EntityName, IOrganizationService service)
+        public string GetPrefix(string entityName, IOrganizationService service)
         {
-            if (EntityName == "pm_purchaseorder")
+            if (entityName == "pm_purchaseorder")
             {
-                DataCollection<Entity> allbertel = GetAllAutoNumbers(service, EntityName);
-                if (allbertel != null)
+                DataCollection<Entity> autoNumbers = GetAllAutoNumbers(service, entityName);
+                if (autoNumbers != null)
                 {
                     // Only the first matching settings record supplies the prefix.
-                    if (allbertel[0].Attributes.Contains("pm_prefix"))
-                        return allbertel[0]["pm_prefix"].ToString();
+                    if (autoNumbers[0].Attributes.Contains("pm_prefix"))
+                        return autoNumbers[0]["pm_prefix"].ToString();
                     else
                         return null;
                 }
@@ -190,16 +190,16 @@ namespace AutoNumber
             else
                 return num.ToString();
         }
-        public DataCollection<Entity> GetAllAutoNumbers(IOrganizationService Service, string entityName)
+        public DataCollection<Entity> GetAllAutoNumbers(IOrganizationService service, string entityName)
         {
             QueryExpression baseQuery = new QueryExpression();
             baseQuery.EntityName = "pm_autonumber";
             baseQuery.ColumnSet = new ColumnSet(true);
-            ConditionExpression condition1 = new ConditionExpression("pm_entityname", ConditionOperator.Equal, entityName);
+            ConditionExpression condition = new ConditionExpression("pm_entityname", ConditionOperator.Equal, entityName);
             FilterExpression filter = new FilterExpression();
-            filter.Conditions.Add(condition1);
+            filter.Conditions.Add(condition);
             baseQuery.Criteria = filter;
-            EntityCollection entityCollection = Service.RetrieveMultiple(baseQuery);
+            EntityCollection entityCollection = service.RetrieveMultiple(baseQuery);
             // Returns null when nothing matches, never an empty collection. Callers test for null
             // rather than Count.
             if (entityCollection.Entities.Count != 0)
