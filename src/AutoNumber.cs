@@ -111,10 +111,8 @@ namespace AutoNumber
             // number and then advances the counter. A record without pm_isauto reads as manual.
             if (beginNumber == uniqueNumber && !autoNumber.GetAttributeValue<bool>("pm_isauto"))
             {
-                string number = "";
-                number = GetUniqueNumber(beginNumber);
-                int index = uniqueNumber + 1;
-                autoNumber.Attributes["pm_uniquenumber"] = index;
+                string number = GetUniqueNumber(beginNumber);
+                autoNumber.Attributes["pm_uniquenumber"] = uniqueNumber + 1;
                 service.Update(autoNumber);
                 if (attributeToUpdate != string.Empty)
                 {
@@ -151,7 +149,7 @@ namespace AutoNumber
                 // stores 6.
                 if (autoNumber.GetAttributeValue<bool>("pm_isauto"))
                     autoNumber.Attributes["pm_uniquenumber"] = unique;
-                else if (autoNumber.GetAttributeValue<bool>("pm_isauto") == false)
+                else
                     autoNumber.Attributes["pm_uniquenumber"] = unique + 1;
                 service.Update(autoNumber);
             }
